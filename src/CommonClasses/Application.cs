@@ -58,12 +58,21 @@ namespace CommonClasses
     {
         public static void GotoEditor(string serverType, string projectId)
         {
-            Process.Start(serverType + "/editor/" + projectId);
+            Open(serverType + "/editor/" + projectId);
         }
 
         public static void GotoDashboard(string serverType)
         {
-            Process.Start(serverType + "/dashboard");
+            Open(serverType + "/dashboard");
+        }
+
+        private static void Open(string url)
+        {
+            // Mono's shell execute can't open a URL, so on Linux the desktop's opener is named.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                Process.Start("xdg-open", url);
+            else
+                Process.Start(url);
         }
     }
 }
