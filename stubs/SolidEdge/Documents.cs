@@ -19,7 +19,7 @@ namespace SolidEdgePart
 
         internal override IEnumerable<double[]> Boxes(double[] offset)
         {
-            return Models.Select(m => m.Body.box.Select((v, i) => v + offset[i % 3]).ToArray());
+            return Models.Select(m => m.Body.Placed(offset));
         }
     }
 
@@ -53,7 +53,7 @@ namespace SolidEdgeAssembly
 
         internal override IEnumerable<double[]> Boxes(double[] offset)
         {
-            IEnumerable<double[]> boxes = AssemblyBodies.Select(b => b.Body.box.Select((v, i) => v + offset[i % 3]).ToArray());
+            IEnumerable<double[]> boxes = AssemblyBodies.Select(b => b.Body.Placed(offset));
             foreach (Occurrence occ in Occurrences)
                 boxes = boxes.Concat(((SolidEdgeFramework.Document)occ.OccurrenceDocument).Boxes(occ.offset.Select((v, i) => v + offset[i]).ToArray()));
             return boxes;
@@ -117,11 +117,10 @@ namespace SolidEdgeAssembly
             double[] centre = new double[3];
             foreach (double[] b in boxes)
             {
-                double x = b[3] - b[0], y = b[4] - b[1], z = b[5] - b[2];
-                totalVolume += x * y * z;
-                totalArea += 2 * (x * y + y * z + z * x);
+                totalVolume += Body.Volume(b);
+                totalArea += Body.Area(b);
                 for (int i = 0; i < 3; i++)
-                    centre[i] += (b[i] + b[i + 3]) / 2 * x * y * z;
+                    centre[i] += (b[i] + b[i + 3]) / 2 * Body.Volume(b);
             }
             mass = volume = totalVolume;
             area = totalArea;

@@ -55,12 +55,20 @@ namespace SolidEdgeGeometry
             }
         }
 
-        internal double Volume()
+        /// <summary>
+        /// The box moved by the offset.
+        /// </summary>
+        internal double[] Placed(double[] offset)
+        {
+            return box.Select((v, i) => v + offset[i % 3]).ToArray();
+        }
+
+        internal static double Volume(double[] box)
         {
             return (box[3] - box[0]) * (box[4] - box[1]) * (box[5] - box[2]);
         }
 
-        internal double Area()
+        internal static double Area(double[] box)
         {
             double x = box[3] - box[0], y = box[4] - box[1], z = box[5] - box[2];
             return 2 * (x * y + y * z + z * x);
@@ -68,8 +76,8 @@ namespace SolidEdgeGeometry
 
         public void ComputePhysicalProperties(double density, double accuracy, out double volume, out double area, out double mass, ref Array globalMoments, ref Array centreOfGravity, ref Array centreOfVolume, ref Array principalMoments, ref Array principalAxes, ref Array radiiOfGyration, out double relativeAccuracyAchieved, out int status)
         {
-            volume = Volume();
-            area = Area();
+            volume = Volume(box);
+            area = Area(box);
             mass = volume * density;
             centreOfGravity = new double[] { (box[0] + box[3]) / 2, (box[1] + box[4]) / 2, (box[2] + box[5]) / 2 };
             centreOfVolume = centreOfGravity;
