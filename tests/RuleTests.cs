@@ -95,7 +95,7 @@ namespace IxsaRa.Tests
         {
             JalvotiaOptions options = Host.Reset();
             Assert.True(seFunctions.server.SignIn("demo", "demo"));
-            cRootPartOrAssembly root = new cRootPartOrAssembly() { id = "refused" };
+            cRootPartOrAssembly root = new cRootPartOrAssembly() { id = "refused", rootReference = new cReference("", "", "", "refused") };
 
             Assert.False(root.ToZip(options.General.meshFolder, seFunctions.server, true, "p2", null, true, false, null, true, 0));
             Assert.True(root.ToZip(options.General.meshFolder, seFunctions.server, true, "p1", null, true, false, null, true, 0));
