@@ -80,7 +80,7 @@ namespace IxsaRa.Tests
 
         public static void OnTick(Action<Timer> action)
         {
-            Timer timer = new Timer() { Interval = 50 };
+            Timer timer = new Timer() { Interval = 1 };
             timer.Tick += (sender, e) => action(timer);
             timer.Start();
         }
