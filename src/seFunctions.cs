@@ -310,7 +310,7 @@ namespace IxsaRa
                             for (int j = 0; j < points.Length; j += 3)
                             {
                                 obj.geometry.AddVertex(new cVertex(points[j] * ConversionFactor, points[j + 1] * ConversionFactor, points[j + 2] * ConversionFactor, 6), 0);
-                                obj.geometry.AddNormal(new cVertex(normals[j] * ConversionFactor, normals[j + 1] * ConversionFactor, normals[j + 2] * ConversionFactor, 6));
+                                obj.geometry.AddNormal(new cVertex(normals[j], normals[j + 1], normals[j + 2], 6));
                                 // UVs come two per vertex while points come three per vertex.
                                 // Vertex k reads points[3k..3k+2] and tangent[2k..2k+1], so
                                 // normaliser advances by 2 while j advances by 3.
@@ -1254,8 +1254,10 @@ namespace IxsaRa
             }
             catch (Exception ex)
             {
-                // On any exception the text is shown and the partly built part is returned rather
-                // than null.
+                // On any exception the progress form is closed, the text is shown and the partly
+                // built part is returned rather than null.
+                Cursor.Current = Cursors.Default;
+                CloseProgress();
                 MessageBox.Show(ex.ToString());
             }
 

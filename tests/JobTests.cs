@@ -18,7 +18,9 @@ namespace IxsaRa.Tests
         [Fact]
         public void UploadPartSendsItsMeshColoursAndProperties()
         {
-            Host.Reset();
+            JalvotiaOptions options = Host.Reset();
+            options.General.deleteTempFiles = false;
+            options.General.meshFolder = Path.Combine(Host.Folder, "mesh-part");
             AddIn addIn = Host.Connect("bracket.par");
             int before = Host.Uploads("toolbox").Length;
 
@@ -34,6 +36,10 @@ namespace IxsaRa.Tests
             Assert.Equal(0.8, (double)version["versionColours"].Single().First["r"]);
             Assert.Equal("Steel", (string)version["versionProperties"]["Material"]);
             Assert.Null(version["versionProperties"]["JalvotiaVersionId"]);
+            // Normals stay unit vectors while positions are scaled.
+            string[] normals = File.ReadAllLines(Path.Combine(options.General.meshFolder, (string)version["versionId"] + ".obj")).Where(l => l.StartsWith("vn ")).ToArray();
+            Assert.NotEmpty(normals);
+            Assert.All(normals, n => Assert.Equal(1, Math.Sqrt(n.Split(' ').Skip(1).Sum(c => Math.Pow(double.Parse(c, System.Globalization.CultureInfo.InvariantCulture), 2))), 6));
         }
 
         [Fact]
@@ -57,6 +63,14 @@ namespace IxsaRa.Tests
             Assert.Equal("1,0,0,0,0,1,0,0,0,0,1,0,20,10,10,1", (string)model["children"][0]["children"][1]["rootReference"]["transform"]);
             Assert.NotEmpty((string)pin["versionDracoData"]);
             Assert.Equal("Brass", (string)pin["versionProperties"]["Material"]);
+
+            // A walk that fails, here on a mesh folder that is a file, still closes the progress.
+            JalvotiaOptions options = Host.Reset();
+            File.WriteAllText(options.General.meshFolder = Path.Combine(Host.Folder, "mesh-file"), "");
+            Host.Answer(DialogResult.OK);
+            addIn.Upload();
+            Assert.Null(seFunctions.progressForm);
+            Assert.Equal(Cursors.Default, Cursor.Current);
         }
 
         [Fact]
