@@ -211,7 +211,7 @@ namespace IxsaRa
             if (window != null)
             {
                 double eyeX, eyeY, eyeZ, targetX, targetY, targetZ;
-                double upVectorX, upVectorY, upVectorZ, zoomFactor, scalarDimension;
+                double upVectorX, upVectorY, upVectorZ, scalarDimension;
                 bool isMetric;
                 window.View.GetCamera(out eyeX, out eyeY, out eyeZ, out targetX, out targetY, out targetZ, out upVectorX, out upVectorY, out upVectorZ, out isMetric, out scalarDimension);
                 return new double[] { upVectorX, upVectorY, upVectorZ };
@@ -221,7 +221,6 @@ namespace IxsaRa
 
         public static List<cObj> Tesselate(SolidEdgePart.PartDocument doc, string fileName, MeshQuality meshQuality)
         {
-            List<cEdge> sketchLines = new List<cEdge>();
             List<cObj> objects = new List<cObj>();
 
             cObj obj = null;
@@ -230,23 +229,17 @@ namespace IxsaRa
             Array pointsArray = null;
             double[] points = null;
             double[] normals = null;
-            double[] tangent = null;
+            double[] texCoords = null;
             object normalArray = new double[0];
-            object tangentArray = new double[0];
-            int[] normalIndices = new int[0];
-            int[] texCoordIndices = new int[0];
+            object texCoordArray = new double[0];
 
             List<SolidEdgeGeometry.Body> bodies = GetBodies(doc);
-            List<int> normalElementIndices = new List<int>();
-            List<int> texCoordElementIndices = new List<int>() { 1, 2, 3 };
 
-            List<int> elementIndex = new List<int>() { 
-                0, 0, 0
-            };
+            List<int> elementIndex = new List<int>() { 0, 0, 0 };
 
             double r = 0;
-            double b = 0;
             double g = 0;
+            double b = 0;
             double f = 0;
 
             int objId = 1;
@@ -274,32 +267,32 @@ namespace IxsaRa
                         // Initialise/reset arrays to prevent errors
                         pointsArray = System.Array.CreateInstance(typeof(double), 3);
                         normalArray = new double[0];
-                        tangentArray = new double[0];
+                        texCoordArray = new double[0];
 
                         numFacets = 0;
 
                         if (meshQuality.UseScreenQuality)
                         {
-                            face.GetFacetData(0, out numFacets, ref pointsArray, out normalArray, out tangentArray);
+                            face.GetFacetData(0, out numFacets, ref pointsArray, out normalArray, out texCoordArray);
                         }
                         else
                         {
-                            face.GetFacetData(meshQuality.getSolidEdgeTolerance(), out numFacets, ref pointsArray, out normalArray, out tangentArray);
+                            face.GetFacetData(meshQuality.getSolidEdgeTolerance(), out numFacets, ref pointsArray, out normalArray, out texCoordArray);
                         }
 
                         points = pointsArray.OfType<double>().ToArray();
                         normals = (double[])normalArray;
-                        tangent = (double[])tangentArray;
+                        texCoords = (double[])texCoordArray;
 
-                        int normaliser = 0;
+                        int texCoordIndex = 0;
 
                         // Colour is read from a face only while the object reports no material.
                         // Every later face, including faces of merged bodies, adds its triangles
                         // to lastMaterial.
                         if (!obj.hasMaterial())
                         {
-                            face.GetRGBAVals(out r, out b, out g, out f);
-                            lastMaterial = new cMaterial(face.ID.ToString(), new cColour(r, b, g, 1 - f));
+                            face.GetRGBAVals(out r, out g, out b, out f);
+                            lastMaterial = new cMaterial(face.ID.ToString(), new cColour(r, g, b, 1 - f));
                             lastMaterial = obj.materials.AddMaterial(lastMaterial, false, true);
                         }
 
@@ -312,10 +305,10 @@ namespace IxsaRa
                                 obj.geometry.AddVertex(new cVertex(points[j] * ConversionFactor, points[j + 1] * ConversionFactor, points[j + 2] * ConversionFactor, 6), 0);
                                 obj.geometry.AddNormal(new cVertex(normals[j], normals[j + 1], normals[j + 2], 6));
                                 // UVs come two per vertex while points come three per vertex.
-                                // Vertex k reads points[3k..3k+2] and tangent[2k..2k+1], so
-                                // normaliser advances by 2 while j advances by 3.
-                                obj.geometry.AddUV(new cVertex(tangent[normaliser], tangent[normaliser + 1], 0, 6));
-                                normaliser += 2;
+                                // Vertex k reads points[3k..3k+2] and texCoords[2k..2k+1], so
+                                // texCoordIndex advances by 2 while j advances by 3.
+                                obj.geometry.AddUV(new cVertex(texCoords[texCoordIndex], texCoords[texCoordIndex + 1], 0, 6));
+                                texCoordIndex += 2;
                             }
                             // Each facet takes three consecutive vertices with 1-based indices, so
                             // facets 1 and 2 are (1,2,3) and (4,5,6). objId is never reset when
@@ -323,9 +316,9 @@ namespace IxsaRa
                             // earlier bodies' vertices.
                             for (int y = 0; y < numFacets; y++)
                             {
-                                elementIndex[0] = (objId);
-                                elementIndex[1] = (objId + 1);
-                                elementIndex[2] = (objId + 2);
+                                elementIndex[0] = objId;
+                                elementIndex[1] = objId + 1;
+                                elementIndex[2] = objId + 2;
                                 // The same index list serves as vertex, normal and UV index
                                 // because every vertex was added with its own normal and UV in the
                                 // same order.
