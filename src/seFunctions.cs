@@ -67,8 +67,7 @@ namespace IxsaRa
 
         public static void SetProgress(string text, int progress, int maxProgress, bool total)
         {
-            string progressString = GetProgress(progress, maxProgress);
-            string text2 = progressString + text;
+            string progressText = GetProgress(progress, maxProgress) + text;
 
             if (progressForm == null)
             {
@@ -78,9 +77,9 @@ namespace IxsaRa
             }
 
             if (total)
-                progressForm.SetTotalProgress(text2, progress, maxProgress);
+                progressForm.SetTotalProgress(progressText, progress, maxProgress);
 
-            progressForm.SetCurrentProgress(text2, progress, maxProgress);
+            progressForm.SetCurrentProgress(progressText, progress, maxProgress);
 
             // DoEvents lets the progress form repaint and process a Cancel click during this
             // synchronous traversal. IsCancelled depends on it.
@@ -182,24 +181,24 @@ namespace IxsaRa
                 cVertex cE2 = new cVertex(vertex[0] * ConversionFactor, vertex[1] * ConversionFactor, vertex[2] * ConversionFactor, 6);
                 cVertex cCentre = null;
                 cVertex cAxis = null;
-                double h = 0;
+                double radius = 0;
 
                 if (curve is SolidEdgeGeometry.Circle)
                 {
-                    var c = curve as SolidEdgeGeometry.Circle;
-                    c.GetAxisVector(ref pointArray);
+                    var circle = curve as SolidEdgeGeometry.Circle;
+                    circle.GetAxisVector(ref pointArray);
                     vertex = pointArray.OfType<double>().ToArray();
                     // The axis is scaled like a point, so its length is ConversionFactor times the
                     // vector the API returns.
                     cAxis = new cVertex(vertex[0] * ConversionFactor, vertex[1] * ConversionFactor, vertex[2] * ConversionFactor, 6);
-                    c.GetCenterPoint(ref pointArray);
+                    circle.GetCenterPoint(ref pointArray);
                     vertex = pointArray.OfType<double>().ToArray();
                     cCentre = new cVertex(vertex[0] * ConversionFactor, vertex[1] * ConversionFactor, vertex[2] * ConversionFactor, 6);
-                    h = c.Radius * ConversionFactor;
+                    radius = circle.Radius * ConversionFactor;
                 }
 
                 // Edges that are not circles carry null centre and axis and a radius of 0.
-                cEdges.Add(new cEdge(cCentre, cAxis, cE1, cE2, 0, 0, h));
+                cEdges.Add(new cEdge(cCentre, cAxis, cE1, cE2, 0, 0, radius));
             }
         }
 
@@ -419,8 +418,6 @@ namespace IxsaRa
             Array secondMomentInertiaTensor = new double[3];
             Array principalTransform = new double[3];
             Array principalMoments = new double[3];
-            Array primitiveSummaryInfo = new double[3];
-            Array flags = new double[3];
             Array boundingBox = new double[3];
             double actualAccuracy = 0;
             int status = 0;
@@ -464,10 +461,10 @@ namespace IxsaRa
 
             if (doc is SolidEdgeAssembly.AssemblyDocument)
             {
-                var testdoc = doc as SolidEdgeAssembly.AssemblyDocument;
+                var assemblyDoc = doc as SolidEdgeAssembly.AssemblyDocument;
                 // Update is called before reading so the assembly values match the current model.
-                testdoc.PhysicalProperties.Update();
-                testdoc.PhysicalProperties.GetAssemblyPhysicalProperties1(out perimeter, out volume, out surfaceArea, ref admComp,
+                assemblyDoc.PhysicalProperties.Update();
+                assemblyDoc.PhysicalProperties.GetAssemblyPhysicalProperties1(out perimeter, out volume, out surfaceArea, ref admComp,
                  ref internalCGM, ref secondMomentInertiaTensor, ref principalMoments, ref primitiveSummaryInfo, ref flags, ref principalTransform, ref boundingBox,
                  out bAssemblyModified, out bModified, out time);
 
@@ -861,7 +858,7 @@ namespace IxsaRa
                     {
                         // Must be set for each component - as some recursive objects might not end up on Draco else...
                         rootRefTransform = "1,0,0,0,0,1,0,0,0,0,1,0,0,0,0,1";
-                        cPartOrAssembly p = new cPartOrAssembly();
+                        cPartOrAssembly child = new cPartOrAssembly();
                         string subName = compName + "-" + obj.name;
                         // The sub-version key is the hash of the parent cad id plus the object
                         // name. Two objects with the same name would produce the same key.
@@ -881,13 +878,13 @@ namespace IxsaRa
                         // centre at x 5.
                         if (Options.General.centreBodyOrigins)
                         {
-                            cVertex cen = obj.GetCentrePoint();
-                            rootRefTransform = "1,0,0,0,0,1,0,0,0,0,1,0," + cen.x.ToString(cultureInfo) + "," + cen.y.ToString(cultureInfo) + "," + cen.z.ToString(cultureInfo) + ",1";
+                            cVertex centre = obj.GetCentrePoint();
+                            rootRefTransform = "1,0,0,0,0,1,0,0,0,0,1,0," + centre.x.ToString(cultureInfo) + "," + centre.y.ToString(cultureInfo) + "," + centre.z.ToString(cultureInfo) + ",1";
                         }
 
-                        p.rootReference = new cReference(part.rootReference.childVersionId, subVer.versionId, rootRefTransform, subName, 0, "", obj.hidden, subName);
+                        child.rootReference = new cReference(part.rootReference.childVersionId, subVer.versionId, rootRefTransform, subName, 0, "", obj.hidden, subName);
 
-                        part.AddChild(p);
+                        part.AddChild(child);
                     }
                 }
             }
@@ -997,7 +994,7 @@ namespace IxsaRa
                     isAssy = rootVersion.versionIsAssembly;
                     if (isAssy)
                     {
-                        existingAssembly = ((cPartOrAssembly)rootAssembly).GetComponentFromVersionId(rootVersion.versionId);
+                        existingAssembly = rootAssembly.GetComponentFromVersionId(rootVersion.versionId);
                     }
                 }
 
@@ -1203,7 +1200,7 @@ namespace IxsaRa
                 if (subAssembly != null)
                 {
                     occCnt = subAssembly.Occurrences.Count;
-                    foreach (SolidEdgeAssembly.Occurrence occ in ((SolidEdgeAssembly.AssemblyDocument)subAssembly).Occurrences)
+                    foreach (SolidEdgeAssembly.Occurrence occ in subAssembly.Occurrences)
                     {
                         occIdx++;
                         SetProgress(occ.Name, occIdx, occCnt, true);
